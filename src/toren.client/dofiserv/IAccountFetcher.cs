@@ -1,0 +1,7 @@
+namespace dofiserv
+{
+    public interface IAccountFetcher
+    {
+        void Fetch(string userId, dofiaccount acc);
+    }
+}

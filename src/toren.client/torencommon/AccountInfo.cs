@@ -1,0 +1,8 @@
+namespace torencommon
+{
+    public class AccountInfo
+    {
+        public int Id;
+        public string Name;
+    }
+}

@@ -1,0 +1,9 @@
+namespace torencommon
+{
+    public enum ErrorCode
+    {
+        NONE,
+        LOST_ACCOUNT,
+        LOST_NOTIFICATION,
+    }
+}
