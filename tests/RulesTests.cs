@@ -77,6 +77,24 @@ namespace Toren.Tests
             Assert.True(lost);
         }
 
+        [Fact]
+        public void FetchSubscribesOnlyWhenAllCameBack()
+        {
+            dofiaccount acc = new dofiaccount(new AccountInfo { Id = 7 });
+            acc.Fetch("u", new FetcherWithoutCalcData());
+            Assert.Equal(dofiaccount.State.unsubscribed, acc.CurrentState);
+        }
+
+        private class FetcherWithoutCalcData : IAccountFetcher
+        {
+            public void Fetch(string userId, dofiaccount acc)
+            {
+                acc.balances = torendb.NewBalanceTable();
+                acc.orders = torendb.NewEntryTable();
+                acc.trades = torendb.NewEntryTable();
+            }
+        }
+
         private static RecordMonitor Monitor(string type, string operation, params object[] values)
         {
             RecordMonitor mrec = new RecordMonitor { Type = type, Operation = operation, ValuesI = new Dictionary<string, object> { { "Account", 7 } } };
