@@ -266,6 +266,11 @@ namespace Toren.Server
         {
             return (string)order["Status"] == "open";
         }
+        // 1 for a buy, -1 for a sell
+        private static int Side(Record order)
+        {
+            return (string)order["Op"] == "buy" ? 1 : -1;
+        }
         private static decimal Number(Record rec, string name)
         {
             return Unbox.To<decimal>(rec[name], null);
@@ -314,13 +319,12 @@ namespace Toren.Server
             order["ActionId"] = ++lastAction;
             Notify(a, "entry", operation, order);
             HashSet<AccountData> touched = new HashSet<AccountData> { a };
-            int side = (string)order["Op"] == "buy" ? 1 : -1;
             foreach (AccountData other in users.Values.SelectMany(u => u.accounts))
             {
                 foreach (Record resting in other.Orders.Values.ToList())
                 {
                     if (IsOpen(order) && IsOpen(resting) && (string)resting["Symbol"] == (string)order["Symbol"] && (string)resting["Op"] != (string)order["Op"]
-                        && (Number(order, "Rate") - Number(resting, "Rate")) * side >= 0)
+                        && (Number(order, "Rate") - Number(resting, "Rate")) * Side(order) >= 0)
                     {
                         decimal amount = Math.Min(Number(order, "Amount"), Number(resting, "Amount"));
                         Fill(a, order, amount, Number(resting, "Rate"));
@@ -353,9 +357,8 @@ namespace Toren.Server
             });
             Notify(a, "entry", "new", trade);
             string[] assets = ((string)order["Symbol"]).Split('/');
-            int side = (string)order["Op"] == "buy" ? 1 : -1;
-            Move(a, assets[0], side * amount);
-            Move(a, assets[1], -side * amount * rate);
+            Move(a, assets[0], Side(order) * amount);
+            Move(a, assets[1], -Side(order) * amount * rate);
         }
         private void Move(AccountData a, string asset, decimal delta)
         {
