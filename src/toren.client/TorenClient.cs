@@ -730,73 +730,82 @@ namespace Toren.Client
     }
     public class TorenClientWCF : ClientBase<ITrade>
     {
+        // Mono's net.tcp channel reads the next answer, whoever called: the notification thread's and the caller's calls go one at a time
+        private readonly object callLock = new object();
         public TorenClientWCF(System.ServiceModel.Channels.Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)
         {
         }
         public string GetAccounts(string sid)
         {
-            return this.Channel.GetAccounts(sid);
+            return Call(c => c.GetAccounts(sid));
         }
         public string GetOrders(string sid, int account)
         {
-            return this.Channel.GetOrders(sid, account);
+            return Call(c => c.GetOrders(sid, account));
         }
         public string GetTrades(string sid, int account)
         {
-            return this.Channel.GetTrades(sid, account);
+            return Call(c => c.GetTrades(sid, account));
         }
         public string GetBalances(string sid, int account)
         {
-            return this.Channel.GetBalances(sid, account);
+            return Call(c => c.GetBalances(sid, account));
         }
         public string GetCalcData(string sid, int account)
         {
-            return this.Channel.GetCalcData(sid, account);
+            return Call(c => c.GetCalcData(sid, account));
         }
         public string AddOrder(string sid, int account, string op, string subop, bool jumbo, string symbol, decimal amount, decimal rate)
         {
-            return this.Channel.AddOrder(sid, account, op, subop, jumbo, symbol, amount, rate);
+            return Call(c => c.AddOrder(sid, account, op, subop, jumbo, symbol, amount, rate));
         }
         public string AddOrder2(string sid, int account, string op, string subop, string symbol, decimal amount, decimal rate, string instructions)
         {
-            return this.Channel.AddOrder2(sid, account, op, subop, symbol, amount, rate, instructions);
+            return Call(c => c.AddOrder2(sid, account, op, subop, symbol, amount, rate, instructions));
         }
         public string CancelOrder(string sid, int account, int orderid, string symbol, string memberdata)
         {
-            return this.Channel.CancelOrder(sid, account, orderid, symbol, memberdata);
+            return Call(c => c.CancelOrder(sid, account, orderid, symbol, memberdata));
         }
         public string UpdateOrder(string sid, int account, int orderId, string op, string subop, bool jumbo, string symbol, decimal amount, decimal rate, string memberData)
         {
-            return this.Channel.UpdateOrder(sid, account, orderId, op, subop, jumbo, symbol, amount, rate, memberData);
+            return Call(c => c.UpdateOrder(sid, account, orderId, op, subop, jumbo, symbol, amount, rate, memberData));
         }
         public string UpdateOrder2(string sid, int account, int orderId, string op, string subop, string symbol, decimal amount, decimal rate, string instructions)
         {
-            return this.Channel.UpdateOrder2(sid, account, orderId, op, subop, symbol, amount, rate, instructions);
+            return Call(c => c.UpdateOrder2(sid, account, orderId, op, subop, symbol, amount, rate, instructions));
         }
         public string Subscribe(string sid, int account)
         {
-            return this.Channel.Subscribe(sid, account);
+            return Call(c => c.Subscribe(sid, account));
         }
         public string OnNotify(string sid)
         {
-            return this.Channel.OnNotify(sid);
+            return Call(c => c.OnNotify(sid));
         }
         public string OnMultipleNotify(string[] tokens)
         {
-            return this.Channel.OnMultipleNotify(tokens);
+            return Call(c => c.OnMultipleNotify(tokens));
         }
         public string UnSubscribe(string sid, int account)
         {
-            return this.Channel.UnSubscribe(sid, account);
+            return Call(c => c.UnSubscribe(sid, account));
         }
         public string GetAccountInfo(string sid, int account)
         {
-            return this.Channel.GetAccountInfo(sid, account);
+            return Call(c => c.GetAccountInfo(sid, account));
         }
         public string Info(string sid)
         {
-            return this.Channel.Info(sid);
+            return Call(c => c.Info(sid));
+        }
+        private string Call(Func<ITrade, string> call)
+        {
+            lock (callLock)
+            {
+                return call(this.Channel);
+            }
         }
     }
     public interface ITorenClientUser
