@@ -10,10 +10,9 @@ namespace Aoc.SqlDB
         {
             this.KeyColumn = keyColumn;
         }
-        public string KeyOf(IDictionary<string, object> values)
+        public string KeyOf(Record rec)
         {
-            object key;
-            return values.TryGetValue(KeyColumn, out key) ? Unbox.To<string>(key, null) : null;
+            return rec[KeyColumn, null];
         }
         public Record Put(Record rec)
         {
