@@ -50,6 +50,13 @@ namespace Toren.Tests
             Assert.True(Eventually(() => client.IsConnected));
             client.Stop();
             Assert.True(Eventually(() => !client.IsConnected));
+            // A server that is down at the first attempt is reached by a later one.
+            host.Abort();
+            ServiceHost late = null;
+            new Thread(() => { Thread.Sleep(1500); late = server.Host(url); }).Start();
+            string err;
+            Assert.True(new TorenClient(url, user).Start("alice-token", out err));
+            late.Abort();
         }
 
         [Fact]

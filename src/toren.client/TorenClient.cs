@@ -65,6 +65,7 @@ namespace Toren.Client
                 {
                     elog("retry connect toren.. (attemp {0})", attemp);
                     Thread.Sleep(1000);
+                    InitializeWCF();
                 }
             }
             if (!connected)
