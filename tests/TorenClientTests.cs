@@ -188,10 +188,10 @@ namespace Toren.Tests
                 Tokens["alice"] = "alice-token";
                 Tokens["bob"] = "bob-token";
             }
-            public string GetToken(string s)
+            public string GetToken(string userId)
             {
                 string token;
-                return Tokens.TryGetValue(s, out token) ? token : null;
+                return Tokens.TryGetValue(userId, out token) ? token : null;
             }
             public void OnSubscribeAccount(string userId, int accountId)
             {

@@ -109,43 +109,43 @@ namespace Toren.Client
         }
         public string UpdateOrder(string token, int account, int orderId, string op, string subop, string symbol, decimal amount, decimal rate, string instructions)
         {
-            string str2;
+            string jsResult;
             try
             {
-                str2 = this.wcf.UpdateOrder2(token, account, orderId, op, subop, symbol, amount, rate, instructions);
+                jsResult = this.wcf.UpdateOrder2(token, account, orderId, op, subop, symbol, amount, rate, instructions);
             }
             catch
             {
                 elog("UpdateOrder wcf failed");
                 return null;
             }
-            return this.ProcessActionAnswer(str2);
+            return this.ProcessActionAnswer(jsResult);
         }
         public string CancelOrder(string token, int account, int orderid, string symbol, string memberdata)
         {
-            string str2;
+            string jsResult;
             try
             {
-                str2 = this.wcf.CancelOrder(token, account, orderid, symbol, memberdata);
+                jsResult = this.wcf.CancelOrder(token, account, orderid, symbol, memberdata);
             }
             catch
             {
                 elog("CancelOrder wcf failed");
                 return null;
             }
-            return this.ProcessActionAnswer(str2);
+            return this.ProcessActionAnswer(jsResult);
         }
-        private string ProcessActionAnswer(string s)
+        private string ProcessActionAnswer(string jsResult)
         {
-            if (!((Dictionary<string, object>)JSON.Instance.Parse(s)).TryGetValue("msg", out object simpleObject) || (simpleObject == null))
+            if (!((Dictionary<string, object>)JSON.Instance.Parse(jsResult)).TryGetValue("msg", out object msg) || (msg == null))
             {
                 return null;
             }
-            if (simpleObject.ToString() == (rx)@"^Action\s+(\d+)")
+            if (msg.ToString() == (rx)@"^Action\s+(\d+)")
             {
                 return ("ok:" + rx.D1);
             }
-            return simpleObject.ToString();
+            return msg.ToString();
         }
         public dofiaccount Subscribe(string userId, int accountId)
         {
@@ -291,22 +291,22 @@ namespace Toren.Client
             var userAccounts = subscribedAccounts.GetOrAdd(userId, (s) => new ConcurrentDictionary<int, dofiaccount>());
             userAccounts.TryRemove(accountId, out tmp);
         }
-        public AccountInfo[] GetAccounts(string tokenStr)
+        public AccountInfo[] GetAccounts(string token)
         {
             string jsResponse;
             try
             {
-                jsResponse = wcf.GetAccounts(tokenStr);
+                jsResponse = wcf.GetAccounts(token);
             }
             catch (Exception e)
             {
-                elog("{1} GetAccounts failed. reason:{0}", e.Message, MaskToken(tokenStr));
+                elog("{1} GetAccounts failed. reason:{0}", e.Message, MaskToken(token));
                 return null;
             }
             var r = accountsresponse.Parse(jsResponse);
             if (!r.Ok)
             {
-                elog("{1} get accounts failed. reason:{0}", r.msg, MaskToken(tokenStr));
+                elog("{1} get accounts failed. reason:{0}", r.msg, MaskToken(token));
                 return null;
             }
             return r.accounts;
@@ -463,13 +463,13 @@ namespace Toren.Client
                 }
                 for (int i = 0; i < r.notifications.Count; i++)
                 {
-                    var rr = r.notifications[i];
-                    if (!rr.Ok)
+                    var notification = r.notifications[i];
+                    if (!notification.Ok)
                     {
-                        OnFailed(rr.errorcode, "Notification error.reason: " + rr.msg);
+                        OnFailed(notification.errorcode, "Notification error.reason: " + notification.msg);
                         continue;
                     }
-                    ProcessNotification(rr);
+                    ProcessNotification(notification);
                 }
                 Thread.Sleep(NotificationIdleTime);
             }
@@ -481,11 +481,11 @@ namespace Toren.Client
         private void ProcessNotification(monitorresponse response)
         {
             ConcurrentDictionary<int, dofiaccount> userAccounts;
-            string response_tmp = response.userId;
-            if (!subscribedAccounts.TryGetValue(response_tmp, out userAccounts))
+            string userId = response.userId;
+            if (!subscribedAccounts.TryGetValue(userId, out userAccounts))
             {
-                response_tmp += (rx)".+@" / "";
-                if (!subscribedAccounts.TryGetValue(response_tmp, out userAccounts))
+                userId += (rx)".+@" / "";
+                if (!subscribedAccounts.TryGetValue(userId, out userAccounts))
                 {
                     elog("process with un-subscribed user {0}", response.userId);
                     return;
@@ -518,8 +518,8 @@ namespace Toren.Client
 
                 // PROCESS THE ACCOUNT MONITOR
                 bool lost = false;
-                Record re = dofiAccount.ProcessMonitor(mrec, ref lost);
-                if ((re == null) && lost)
+                Record rec = dofiAccount.ProcessMonitor(mrec, ref lost);
+                if ((rec == null) && lost)
                 {
                     // Requeue handling...
                     if (((Dictionary<string, object>)mrec.ValuesI).ContainsKey("reque"))
@@ -532,7 +532,7 @@ namespace Toren.Client
                     }
                     continue;
                 }
-                if (re == null)
+                if (rec == null)
                 {
                     continue;
                 }
@@ -540,7 +540,7 @@ namespace Toren.Client
                 // Notify the mrec to user..
                 if (mrec.Type == (rx)(rx_i)"balance")
                 {
-                    this.OnBalanceChanged(response.userId, account, re);
+                    this.OnBalanceChanged(response.userId, account, rec);
                 }
                 if (mrec.Type == (rx)(rx_i)"account")
                 {
@@ -549,8 +549,8 @@ namespace Toren.Client
                 
                 if (mrec.Operation == "new")
                 {
-                    long id = Unbox.To<long>(re["Id"], null);
-                    string entryKind = re["EntryKindZ", ""];
+                    long id = Unbox.To<long>(rec["Id"], null);
+                    string entryKind = rec["EntryKindZ", ""];
 
                     if (entryKind == "order")
                     {
@@ -821,6 +821,6 @@ namespace Toren.Client
         void Load(TorenClient toren, string userId, int account);
         void Reload(TorenClient toren);
         void Failed(TorenClient toren, ErrorCode errorCode, string reason);
-        string GetToken(string s);
+        string GetToken(string userId);
     }
 }
