@@ -287,9 +287,8 @@ namespace Toren.Client
 
         private void RemoveSubscribedAccount(string userId, int accountId)
         {
-            dofiaccount tmp;
             var userAccounts = subscribedAccounts.GetOrAdd(userId, (s) => new ConcurrentDictionary<int, dofiaccount>());
-            userAccounts.TryRemove(accountId, out tmp);
+            userAccounts.TryRemove(accountId, out _);
         }
         public AccountInfo[] GetAccounts(string token)
         {
@@ -522,13 +521,13 @@ namespace Toren.Client
                 if ((rec == null) && lost)
                 {
                     // Requeue handling...
-                    if (((Dictionary<string, object>)mrec.ValuesI).ContainsKey("reque"))
+                    if (mrec.ValuesI.ContainsKey("reque"))
                     {
-                        Aoc.Logger.WriteError("oops...requeu and fail again");
+                        Logger.WriteError("oops...requeu and fail again");
                     }
                     else
                     {
-                        ((Dictionary<string, object>)mrec.ValuesI)["reque"] = true;
+                        mrec.ValuesI["reque"] = true;
                     }
                     continue;
                 }
@@ -725,7 +724,7 @@ namespace Toren.Client
         }
         public static void xlog(Exception ex, string fmt, params object[] args)
         {
-            Aoc.Logger.WriteException(ex, string.Format("[TorenClient] " + fmt, args));
+            Logger.WriteException(ex, string.Format("[TorenClient] " + fmt, args));
         }
         #endregion
     }
